@@ -74,6 +74,7 @@ public sealed class BackupCatalog
     public List<(string Path, long Size)> ListArchiveEntries(string archivePath, string? password)
     {
         string? tempZip = null;
+        string? tempUnwrapped = null;
         try
         {
             string effectivePath = archivePath;
@@ -91,6 +92,13 @@ public sealed class BackupCatalog
                 using var output = new FileStream(tempZip, FileMode.Create, FileAccess.Write);
                 AesEncryptor.DecryptStream(input, output, password);
                 effectivePath = tempZip;
+            }
+            // OBK2 (Brotli) sets are unwrapped to a plain ZIP, as restore does.
+            if (HighCompressionContainer.IsHighCompression(effectivePath))
+            {
+                tempUnwrapped = Path.Combine(Path.GetTempPath(), $"obk-list-unzip-{Guid.NewGuid():N}.zip");
+                HighCompressionContainer.Unwrap(effectivePath, tempUnwrapped);
+                effectivePath = tempUnwrapped;
             }
 
             using var archive = System.IO.Compression.ZipFile.OpenRead(effectivePath);
@@ -111,6 +119,10 @@ public sealed class BackupCatalog
             {
                 // Delete failures are swallowed so cleanup never replaces the method's result.
                 try { File.Delete(tempZip); } catch { }
+            }
+            if (tempUnwrapped != null && File.Exists(tempUnwrapped))
+            {
+                try { File.Delete(tempUnwrapped); } catch { }
             }
         }
     }

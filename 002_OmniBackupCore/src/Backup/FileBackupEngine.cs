@@ -146,11 +146,11 @@ public sealed class FileBackupEngine : IBackupEngine
                         status = FileEntryStatus.Unchanged;
                     }
                     else
-                        status = previousIndex.ContainsKey(rel) ? FileEntryStatus.Modified : FileEntryStatus.New;
+                        status = previousIndex.ContainsKey(rel) ? FileEntryStatus.Modified : FileEntryStatus.Added;
 
                     try
                     {
-                        var written = zip.AddFile(fullPath, rel, entryComment: null);
+                        var written = zip.AddFile(fullPath, rel);
                         processedBytes += written;
                         manifest.Files.Add(new FileEntry
                         {

@@ -19,7 +19,7 @@ public sealed class LocalDiskDestination : IBackupDestination
     {
         get
         {
-            // Heuristic: UNC path → NetworkShare; removable drive letters → Removable; else LocalDisk
+            // Heuristic: UNC path → NetworkShare; removable drive letters → ExternalUsb; else LocalDisk
             if (string.IsNullOrEmpty(Path)) return BackupDestinationKind.LocalDisk;
             // Any path starting with two backslashes counts as a network share, including \\?\
             // forms.
@@ -31,7 +31,7 @@ public sealed class LocalDiskDestination : IBackupDestination
                 var drive = new DriveInfo(root);
                 // Fixed, network-mapped, CD and other drive types all fall back to LocalDisk.
                 return drive.DriveType == DriveType.Removable
-                    ? BackupDestinationKind.RemovableDisk
+                    ? BackupDestinationKind.ExternalUsb
                     : BackupDestinationKind.LocalDisk;
             }
             catch { return BackupDestinationKind.LocalDisk; }

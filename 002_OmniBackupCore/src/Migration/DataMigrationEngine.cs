@@ -142,6 +142,11 @@ public sealed class DataMigrationEngine
         if (mode == "sync" && job.SyncMode == SyncMode.Mirror)
             await MirrorDeleteAsync(job.SourcePath, job.DestinationPath, ct);
 
+        // ---- 양방향 모드: 대상에만 있거나 대상이 더 새로운 파일을 먼저 원본으로 복사 ----
+        // The copied-back files then match their destination copies, so the pass below skips them.
+        if (mode == "sync" && job.SyncMode == SyncMode.TwoWay)
+            await CopyBackNewerAsync(job, bufSize, result, failures, ct);
+
         // ---- 중복 제거용 해시 캐시 (대상 드라이브) ----
         var destHashCache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (job.EnableDedup)
@@ -359,7 +364,7 @@ public sealed class DataMigrationEngine
     private static string BuildMergeDest(CopyJob job, string srcFile)
     {
         var rel = Path.GetRelativePath(job.SourcePath, srcFile);
-        return job.MergeMode == MergeMode.DirectMerge
+        return job.MergeMode == MergeMode.RootMerge
             ? Path.Combine(job.DestinationPath, rel)
             : Path.Combine(job.DestinationPath, job.MergeFolderName, rel);
     }
@@ -430,6 +435,35 @@ public sealed class DataMigrationEngine
                 }
             }
         }, ct);
+
+    // ================================================================== 양방향 역복사
+
+    private async Task CopyBackNewerAsync(CopyJob job, int bufSize, CopyResult result,
+        List<(string, string)> failures, CancellationToken ct)
+    {
+        foreach (var dstFile in EnumerateFiles(job.DestinationPath).ToList())
+        {
+            if (ct.IsCancellationRequested) return;
+            var srcFile = Path.Combine(job.SourcePath, Path.GetRelativePath(job.DestinationPath, dstFile));
+            if (File.Exists(srcFile) && File.GetLastWriteTimeUtc(dstFile) <= File.GetLastWriteTimeUtc(srcFile)) continue;
+
+            long fileLen = 0;
+            try { fileLen = new FileInfo(dstFile).Length; } catch { }
+            var (copied, error) = await CopyOneAsync(dstFile, srcFile, job, fileLen, bufSize,
+                new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase), ct);
+            if (copied)
+            {
+                result.FilesCopied++;
+                result.BytesCopied += fileLen;
+            }
+            else
+            {
+                result.FilesFailed++;
+                failures.Add((dstFile, error ?? "알 수 없는 오류"));
+                _logger.Warn($"역복사 실패: {dstFile} — {error}");
+            }
+        }
+    }
 
     // ================================================================== 해시
 
