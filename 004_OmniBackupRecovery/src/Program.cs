@@ -1,14 +1,25 @@
 using System.Windows.Forms;
-using OmniBackup.Core.Disks;
 using OmniBackup.Core.Logging;
-using OmniBackup.Core.Paths;
-using OmniBackup.Core.Planning;
-using OmniBackup.Core.Processes;
-using OmniBackup.Core.Robocopy;
-using OmniBackup.Core.Runs;
 using Timer = System.Windows.Forms.Timer;
 
 namespace OmniBackup.Recovery;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        var logBox = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
+        var window = new Form { Text = "OmniBackup Recovery", Width = 800, Height = 500 };
+        window.Controls.Add(logBox);
+
+        var logger = new RecoveryLogger();
+        logger.OnLine += line => logBox.AppendText(line + Environment.NewLine);
+        logger.Info("OmniBackup Recovery started.");
+        Application.Run(window);
+    }
+}
 
 internal sealed class RecoveryLogger : IAppLogger
 {
