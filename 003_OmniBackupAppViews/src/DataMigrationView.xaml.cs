@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using OmniBackup.Core.Migration;
 using OmniBackup.App.Localization;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.Versioning;
 using System.Windows;
 using System.Windows.Controls;
@@ -132,15 +133,25 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
         {
             SourcePath = src,
             DestinationPath = dst,
-            ConflictRule = (ConflictRule)ConflictRuleBox.SelectedIndex,
+            ConflictRule = ConflictRuleBox.SelectedIndex switch
+            {
+                1 => ConflictRule.Skip,
+                2 => ConflictRule.AutoRename,
+                _ => ConflictRule.OverwriteAlways,
+            },
             VerifyHash = (HashVerify.SelectedIndex switch
             {
                 1 => HashAlgorithmType.Xxh3,
-                2 => HashAlgorithmType.Crc32C,
-                3 => HashAlgorithmType.Sha256,
+                2 => HashAlgorithmType.CRC32,
+                3 => HashAlgorithmType.SHA256,
                 _ => HashAlgorithmType.None,
             }),
-            PostTaskAction = (PostTaskAction)PostAction.SelectedIndex,
+            PostTaskAction = PostAction.SelectedIndex switch
+            {
+                1 => PostTaskAction.Shutdown,
+                2 => PostTaskAction.Sleep,
+                _ => PostTaskAction.None,
+            },
             UseDirectIo = UseDirectIo.IsChecked == true,
             UseVss = UseVss.IsChecked == true,
             EnableDedup = EnableDedup.IsChecked == true,
@@ -152,7 +163,7 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
         // Merge 모드 전용 옵션
         if (_currentMode == "merge")
         {
-            job.MergeMode = MergeRootMode.IsChecked == true ? MergeMode.ToRoot : MergeMode.ToFolder;
+            job.MergeMode = MergeRootMode.IsChecked == true ? MergeMode.RootMerge : MergeMode.FolderMerge;
             // A name that is empty or only whitespace falls back to "Merged", the same as the XAML
             // default.
             job.MergeFolderName = MergeFolderName.Text.Trim() is { Length: > 0 } n ? n : "Merged";
@@ -162,7 +173,7 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
         if (_currentMode == "sync")
         {
             // If no radio button reads as checked, the chain ends in TwoWay.
-            job.SyncMode = SyncOneWay.IsChecked == true ? SyncMode.OneWay
+            job.SyncMode = SyncOneWay.IsChecked == true ? SyncMode.SourceToTarget
                          : SyncMirror.IsChecked == true ? SyncMode.Mirror
                          : SyncMode.TwoWay;
             job.ByteLevelCompare = ByteCompare.IsChecked == true;
@@ -273,8 +284,8 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
         {
             SourcePath = src,
             DestinationPath = dst,
-            ConflictRule = ConflictRule.Overwrite,
-            VerifyHash = HashAlgorithmType.Sha256,
+            ConflictRule = ConflictRule.OverwriteAlways,
+            VerifyHash = HashAlgorithmType.SHA256,
             UseDirectIo = true,
             RetryCount = 1,
         };

@@ -156,7 +156,7 @@ public partial class HomeView : UserControl
             var result = await App.Host.FileEngine.RunAsync(job, progress);
             QuickStatus.Text = result.Status switch
             {
-                BackupStatus.Completed => Localizer.TranslateFormat("Home.ResultDone", result.FilesProcessed.ToString("N0"),
+                BackupStatus.Succeeded => Localizer.TranslateFormat("Home.ResultDone", result.FilesProcessed.ToString("N0"),
                     (result.BytesProcessed / 1024.0 / 1024).ToString("F1"),
                     result.Duration.TotalSeconds.ToString("F1")),
                 BackupStatus.Failed => Localizer.TranslateFormat("Home.ResultFailed", result.ErrorMessage ?? ""),

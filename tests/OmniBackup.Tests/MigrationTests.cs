@@ -183,6 +183,20 @@ public class MigrationTests
     }
 
     [Fact]
+    public async Task Copy_verified_with_xxh3_copies_and_checks_the_file()
+    {
+        using var tmp = new TempDir();
+        tmp.Write("src/a.txt", "content to verify");
+        var job = NewJob(tmp);
+        job.VerifyHash = HashAlgorithmType.Xxh3;
+
+        var result = await Engine().CopyAsync(job, NoProgress, CancellationToken.None);
+
+        Assert.Equal((1, 0), (result.FilesCopied, result.FilesFailed));
+        Assert.Equal("content to verify", File.ReadAllText(tmp.Path("dst", "a.txt")));
+    }
+
+    [Fact]
     public void Hashes_are_lowercase_hex_of_the_chosen_algorithm()
     {
         using var tmp = new TempDir();
@@ -190,6 +204,7 @@ public class MigrationTests
         Assert.Equal("cbf43926", DataMigrationEngine.ComputeHash(file, HashAlgorithmType.CRC32));
         Assert.Equal("25f9e794323b453885f5181f1b624d0b", DataMigrationEngine.ComputeHash(file, HashAlgorithmType.MD5));
         Assert.Equal(64, DataMigrationEngine.ComputeHash(file, HashAlgorithmType.SHA256).Length);
+        Assert.Equal("2d06800538d394c2", DataMigrationEngine.ComputeHash(tmp.Write("empty", ""), HashAlgorithmType.Xxh3));
         Assert.Equal("", DataMigrationEngine.ComputeHash(file, HashAlgorithmType.None));
     }
 

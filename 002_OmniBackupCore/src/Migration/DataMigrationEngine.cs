@@ -478,8 +478,16 @@ public sealed class DataMigrationEngine
             HashAlgorithmType.SHA1   => Convert.ToHexString(SHA1.HashData(fs)).ToLower(),
             HashAlgorithmType.SHA256 => Convert.ToHexString(SHA256.HashData(fs)).ToLower(),
             HashAlgorithmType.CRC32  => ComputeCrc32(fs).ToString("x8"),
+            HashAlgorithmType.Xxh3   => ComputeXxh3(fs),
             _ => string.Empty,
         };
+    }
+
+    private static string ComputeXxh3(Stream stream)
+    {
+        var xxh3 = new System.IO.Hashing.XxHash3();
+        xxh3.Append(stream);
+        return Convert.ToHexString(xxh3.GetCurrentHash()).ToLower();
     }
 
     private static uint ComputeCrc32(Stream stream)

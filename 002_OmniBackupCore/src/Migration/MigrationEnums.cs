@@ -22,6 +22,7 @@ public enum HashAlgorithmType
     MD5 = 2,
     SHA1 = 3,
     SHA256 = 4,
+    Xxh3 = 5,
 }
 
 public enum MergeMode
