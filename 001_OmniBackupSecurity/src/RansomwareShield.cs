@@ -48,15 +48,19 @@ public sealed class RansomwareShield
         {
             if (File.Exists(archivePath))
             {
-                // The read-only attribute is cleared before the ACL is reset.
-                File.SetAttributes(archivePath, FileAttributes.Normal);
+                // The ACL is reset before the read-only attribute is cleared, since the deny also
+                // covers WriteAttributes.
                 ResetAcl(archivePath);
+                File.SetAttributes(archivePath, FileAttributes.Normal);
             }
             // The sidecar name must match WriteIntegritySidecar and Verify, for example "a.zip"
             // becomes "a.zip.integrity".
             var sidecar = archivePath + ".integrity";
             if (File.Exists(sidecar))
+            {
+                File.SetAttributes(sidecar, FileAttributes.Normal);
                 File.Delete(sidecar);
+            }
         }
         catch (Exception ex)
         {

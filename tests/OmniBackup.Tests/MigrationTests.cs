@@ -20,7 +20,7 @@ public class MigrationTests
         var job = NewJob(tmp);
         var reports = new List<CopyProgress>();
 
-        var result = await Engine().CopyAsync(job, new SyncProgress(reports), CancellationToken.None);
+        var result = await Engine().CopyAsync(job, new SyncProgress<CopyProgress>(reports), CancellationToken.None);
 
         Assert.Equal((2, 9L, 0), (result.FilesCopied, result.BytesCopied, result.FilesFailed));
         Assert.Equal("beta", File.ReadAllText(tmp.Path("dst", "deep", "b.txt")));
@@ -47,7 +47,7 @@ public class MigrationTests
     }
 
     [Fact]
-    public async Task Mirror_sync_deletes_destination_files_missing_from_the_source()
+    public async Task Mirror_sync_deletes_destination_files_missing_from_the_source_and_fills_a_new_destination()
     {
         using var tmp = new TempDir();
         tmp.Write("src/a.txt", "a");
@@ -56,9 +56,12 @@ public class MigrationTests
         job.SyncMode = SyncMode.Mirror;
 
         await Engine().SyncAsync(job, NoProgress, CancellationToken.None);
+        job.DestinationPath = tmp.Path("new", "dst");
+        await Engine().SyncAsync(job, NoProgress, CancellationToken.None);
 
         Assert.True(File.Exists(tmp.Path("dst", "a.txt")));
         Assert.False(File.Exists(tmp.Path("dst", "stale.txt")));
+        Assert.Equal("a", File.ReadAllText(tmp.Path("new", "dst", "a.txt")));
     }
 
     [Fact]
@@ -218,11 +221,5 @@ public class MigrationTests
         Assert.Equal("0:00:03", p.EtaText);
         Assert.Equal("—", (p with { BytesPerSecond = 0 }).EtaText);
         Assert.Equal(0, new CopyProgress(0, 0, 0, 0, 0, "", 0, 0).PercentFiles);
-    }
-
-    /// <summary>Records reports on the calling thread, unlike Progress&lt;T&gt;.</summary>
-    private sealed class SyncProgress(List<CopyProgress> reports) : IProgress<CopyProgress>
-    {
-        public void Report(CopyProgress value) => reports.Add(value);
     }
 }

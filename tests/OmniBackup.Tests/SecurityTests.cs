@@ -50,9 +50,10 @@ public class SecurityTests
         var seen = new List<string>();
 
         var (restored, failed) = await new RansomwareRecoveryService().RestoreFromShadowAsync(
-            device, "Users", tmp.Path("target"), new Progress<string>(seen.Add));
+            device, "Users", tmp.Path("target"), new SyncProgress<string>(seen));
 
         Assert.Equal((2, 0), (restored, failed));
+        Assert.Equal(new[] { "a.txt", Path.Combine("sub", "b.txt") }, seen.Order());
         Assert.Equal("b", File.ReadAllText(tmp.Path("target", "sub", "b.txt")));
         Assert.Equal((0, 0), await new RansomwareRecoveryService().RestoreFromShadowAsync(device, "Nowhere", tmp.Path("t2"), null));
     }

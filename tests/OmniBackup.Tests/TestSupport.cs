@@ -34,3 +34,9 @@ public sealed class ListLogger : IAppLogger
     public void Error(string message, Exception? ex = null) => Add("ERROR " + message);
     private void Add(string line) { lock (Lines) Lines.Add(line); }
 }
+
+/// <summary>Records reports on the calling thread, unlike Progress&lt;T&gt;, which posts them to pool threads.</summary>
+public sealed class SyncProgress<T>(List<T> reports) : IProgress<T>
+{
+    public void Report(T value) => reports.Add(value);
+}

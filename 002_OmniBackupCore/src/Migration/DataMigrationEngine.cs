@@ -424,7 +424,7 @@ public sealed class DataMigrationEngine
         {
             // Runs before copying and only removes files, so empty folders in the destination
             // remain.
-            foreach (var file in Directory.EnumerateFiles(dstRoot, "*", SearchOption.AllDirectories))
+            foreach (var file in EnumerateFiles(dstRoot))
             {
                 if (ct.IsCancellationRequested) break;
                 var rel = Path.GetRelativePath(dstRoot, file);
