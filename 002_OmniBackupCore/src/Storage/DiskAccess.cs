@@ -23,7 +23,7 @@ public static class DiskAccess
     private static extern SafeFileHandle CreateFileW(string lpFileName, uint dwDesiredAccess, uint dwShareMode, nint lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, nint hTemplateFile);
 
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool DeviceIoControl(SafeFileHandle hDevice, uint dwIoControlCode, nint lpInBuffer, int nInBufferSize, byte[] lpOutBuffer, int nOutBufferSize, out int lpBytesReturned, nint lpOverlapped);
+    internal static extern bool DeviceIoControl(SafeFileHandle hDevice, uint dwIoControlCode, byte[]? lpInBuffer, int nInBufferSize, byte[] lpOutBuffer, int nOutBufferSize, out int lpBytesReturned, nint lpOverlapped);
 
     public static SafeFileHandle OpenRead(string devicePath) => Open(devicePath, GENERIC_READ);
 
@@ -47,7 +47,7 @@ public static class DiskAccess
     private static byte[] Query(SafeFileHandle handle, uint ioctl, int size)
     {
         var buffer = new byte[size];
-        if (!DeviceIoControl(handle, ioctl, nint.Zero, 0, buffer, size, out _, nint.Zero))
+        if (!DeviceIoControl(handle, ioctl, null, 0, buffer, size, out _, nint.Zero))
             throw new Win32Exception(Marshal.GetLastWin32Error());
         return buffer;
     }

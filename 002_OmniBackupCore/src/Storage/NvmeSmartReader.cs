@@ -1,6 +1,4 @@
 using System.Buffers.Binary;
-using System.Runtime.InteropServices;
-using Microsoft.Win32.SafeHandles;
 using OmniBackup.Core.Partitioning;
 
 namespace OmniBackup.Core.Storage;
@@ -20,9 +18,6 @@ public static class NvmeSmartReader
     private const int QueryHeaderLength = 8;
     private const int ProtocolDataLength = 40;
 
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool DeviceIoControl(SafeFileHandle hDevice, uint dwIoControlCode, byte[] lpInBuffer, int nInBufferSize, byte[] lpOutBuffer, int nOutBufferSize, out int lpBytesReturned, nint lpOverlapped);
-
     /// <summary>
     /// Null when not on Windows, when the drive is not NVMe, or when the log cannot be read.
     /// </summary>
@@ -41,7 +36,7 @@ public static class NvmeSmartReader
             BinaryPrimitives.WriteInt32LittleEndian(spec[16..], ProtocolDataLength);
             BinaryPrimitives.WriteInt32LittleEndian(spec[20..], HealthLogLength);
 
-            if (!DeviceIoControl(handle, IOCTL_STORAGE_QUERY_PROPERTY, buffer, buffer.Length, buffer, buffer.Length, out var returned, nint.Zero))
+            if (!DiskAccess.DeviceIoControl(handle, IOCTL_STORAGE_QUERY_PROPERTY, buffer, buffer.Length, buffer, buffer.Length, out var returned, nint.Zero))
                 return null;
             // STORAGE_PROTOCOL_DATA_DESCRIPTOR: Version + Size, then the protocol data whose offset is relative to it.
             var offset = QueryHeaderLength + BinaryPrimitives.ReadInt32LittleEndian(buffer.AsSpan(QueryHeaderLength + 16));
