@@ -23,6 +23,8 @@ public partial class App : Application
         var window = new MainWindow();
         if (ShellPath(e.Args) != null) window.ShowMigration();
         window.Show();
+        if (Host.JobsError is { } jobsError)
+            MessageBox.Show(window, jobsError, "OmniBackup", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
     /// <summary>

@@ -14,7 +14,13 @@ public sealed class AppHost
     public AppHost()
     {
         Settings = _settingsService.Load();
-        Jobs = _settingsService.LoadJobs();
+        try { Jobs = _settingsService.LoadJobs(); }
+        catch (InvalidDataException ex)
+        {
+            // The unreadable file is kept: this session's jobs are not saved over it.
+            JobsError = ex.Message;
+            Jobs = new();
+        }
         // The status report reads the newest *.log in this folder.
         Logger = new FileLogger(Path.Combine(Settings.LogDirectory, $"omnibackup-{DateTime.Now:yyyyMMdd}.log"));
         FileEngine = new FileBackupEngine(Logger);
@@ -23,6 +29,8 @@ public sealed class AppHost
     public FileLogger Logger { get; }
     public AppSettings Settings { get; }
     public List<BackupJob> Jobs { get; }
+    /// <summary>Why the stored jobs could not be loaded; null when they were.</summary>
+    public string? JobsError { get; }
     public BackupCatalog Catalog { get; } = new();
     public FileBackupEngine FileEngine { get; }
     public PartitionService Partitions { get; } = new();
@@ -30,6 +38,9 @@ public sealed class AppHost
     public event Action<BackupJob, BackupResult>? BackupCompleted;
 
     public void PersistSettings() => _settingsService.Save(Settings);
-    public void PersistJobs() => _settingsService.SaveJobs(Jobs);
+    public void PersistJobs()
+    {
+        if (JobsError is null) _settingsService.SaveJobs(Jobs);
+    }
     public void RaiseBackupCompleted(BackupJob job, BackupResult result) => BackupCompleted?.Invoke(job, result);
 }

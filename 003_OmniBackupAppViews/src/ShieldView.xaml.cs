@@ -123,7 +123,14 @@ public partial class ShieldView : UserControl
     private async void OnListShadowsClicked(object sender, RoutedEventArgs e)
     {
         ShadowStatus.Text = "조회 중…";
-        var copies = await _recovery.ListShadowCopiesAsync();
+        List<ShadowCopyEntry> copies;
+        try { copies = await _recovery.ListShadowCopiesAsync(); }
+        catch (InvalidOperationException ex)
+        {
+            ShadowList.Items.Clear();
+            ShadowStatus.Text = "❌ " + ex.Message;
+            return;
+        }
         // The list is cleared before the empty check so stale entries from an earlier query never
         // remain selectable.
         ShadowList.Items.Clear();

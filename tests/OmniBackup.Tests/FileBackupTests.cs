@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text.Json;
 using OmniBackup.Core.Backup;
 using OmniBackup.Core.Compression;
@@ -37,6 +38,39 @@ public class FileBackupTests
         Assert.Equal("alpha", File.ReadAllText(tmp.Path("out", "a.txt")));
         Assert.Equal("beta", File.ReadAllText(tmp.Path("out", "sub", "b.txt")));
         Assert.False(Directory.Exists(tmp.Path("out", "cache")));
+    }
+
+    [Fact]
+    public async Task Two_sources_with_a_file_at_the_same_relative_path_keep_both_files()
+    {
+        using var tmp = new TempDir();
+        tmp.Write("one/notes.txt", "from one");
+        tmp.Write("two/notes.txt", "from two");
+        var (engine, job) = NewJob(tmp);
+        job.Sources = [tmp.Path("one"), tmp.Path("two")];
+        job.VerifyAfterBackup = true;
+
+        var backup = await engine.RunAsync(job);
+        Assert.True(ReadManifest(backup).Verified);
+
+        await engine.RestoreAsync(backup.ArchivePath!, tmp.Path("out"));
+        var restored = Directory.GetFiles(tmp.Path("out"), "notes.txt", SearchOption.AllDirectories).Select(File.ReadAllText);
+        Assert.Equal(new[] { "from one", "from two" }, restored.Order());
+    }
+
+    [Fact]
+    public async Task Restore_refuses_entries_that_lead_outside_the_restore_folder()
+    {
+        using var tmp = new TempDir();
+        var archive = tmp.Path("foreign.obk");
+        using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("../outside.txt").Open()))
+            writer.Write("x");
+        var engine = new FileBackupEngine(new ListLogger());
+
+        Assert.Equal(BackupStatus.Failed, (await engine.RestoreAsync(archive, tmp.Path("all", "out"))).Status);
+        Assert.Equal(BackupStatus.Failed, (await engine.RestoreSelectedAsync(archive, tmp.Path("some", "out"), ["../outside.txt"])).Status);
+        Assert.False(File.Exists(tmp.Path("all", "outside.txt")) || File.Exists(tmp.Path("some", "outside.txt")));
     }
 
     [Fact]

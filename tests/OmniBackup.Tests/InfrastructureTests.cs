@@ -32,6 +32,8 @@ public class InfrastructureTests
         Assert.Equal((job.Id, "Nightly"), (loaded.Id, loaded.Name));
         Assert.Null(loaded.RuntimePassword);
         Assert.DoesNotContain("plain", File.ReadAllText(tmp.Path("jobs.json")));
+        File.WriteAllText(tmp.Path("jobs.json"), File.ReadAllText(tmp.Path("jobs.json"))[..20]);
+        Assert.Throws<InvalidDataException>(() => service.LoadJobs());
 
         File.WriteAllText(tmp.Path("settings.json"), "{ broken");
         Assert.Equal("en-US", service.Load().Language);

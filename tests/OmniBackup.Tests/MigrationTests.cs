@@ -141,6 +141,43 @@ public class MigrationTests
     }
 
     [Fact]
+    public async Task A_cancel_during_a_retry_delay_ends_the_run_as_cancelled_and_keeps_its_checkpoint()
+    {
+        using var tmp = new TempDir();
+        var done = tmp.Write("src/done.txt", "done");
+        tmp.Write("src/sub/blocked.txt", "b");
+        Directory.CreateDirectory(tmp.Path("dst", "sub", "blocked.txt"));
+        var job = NewJob(tmp);
+        (job.RetryCount, job.BufferSizeMb) = (3, 1);
+        using var cts = new CancellationTokenSource();
+        cts.CancelAfter(250);
+
+        var result = await Engine().CopyAsync(job, NoProgress, cts.Token);
+
+        Assert.True(result.WasCancelled);
+        var checkpoint = Assert.Single(CopyCheckpoint.LoadAll(), c => c.JobId == job.Id);
+        Assert.Contains(done, checkpoint.CompletedFiles);
+        checkpoint.Delete();
+    }
+
+    [Fact]
+    public async Task Dedup_copies_a_file_whose_identical_twin_failed_to_copy()
+    {
+        using var tmp = new TempDir();
+        tmp.Write("src/a.txt", "same bytes");
+        tmp.Write("src/sub/b.txt", "same bytes");
+        Directory.CreateDirectory(tmp.Path("dst", "a.txt"));
+        var job = NewJob(tmp);
+        job.EnableDedup = true;
+
+        var result = await Engine().CopyAsync(job, NoProgress, CancellationToken.None);
+
+        Assert.Equal((1, 1), (result.FilesCopied, result.FilesFailed));
+        Assert.Equal("same bytes", File.ReadAllText(tmp.Path("dst", "sub", "b.txt")));
+        CopyCheckpoint.LoadAll().Single(c => c.JobId == job.Id).Delete();
+    }
+
+    [Fact]
     public async Task Conflict_rules_skip_rename_or_overwrite_older_and_differently_sized_files()
     {
         using var tmp = new TempDir();

@@ -63,11 +63,16 @@ public class SectorImageTests
     }
 
     [Fact]
-    public async Task Capture_rejects_a_source_that_is_not_a_physical_drive()
+    public async Task Capture_rejects_a_source_that_is_not_a_physical_drive_and_an_encrypted_job_without_password()
     {
         using var tmp = new TempDir();
         var job = new BackupJob { Type = BackupType.DiskImage, Sources = { tmp.Root }, DestinationPath = tmp.Path("out") };
         var r = await new SectorImageEngine(new ListLogger()).RunAsync(job);
         Assert.Equal(BackupStatus.Failed, r.Status);
+
+        job.Sources = [@"\\.\PhysicalDrive9"];
+        job.EncryptionEnabled = true;
+        var noPassword = await new SectorImageEngine(new ListLogger()).RunAsync(job);
+        Assert.Contains("password", noPassword.ErrorMessage);
     }
 }

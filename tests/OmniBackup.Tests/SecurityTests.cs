@@ -19,6 +19,10 @@ public class SecurityTests
         Assert.Equal(0x5A, result.Key);
         Assert.Equal(png, File.ReadAllBytes(tmp.Path("out", "photo.png")));
         Assert.False(service.TryXorDecrypt(tmp.Path("photo.png.locked"), ".unknown", tmp.Path("x")).Success);
+        var mp4 = new byte[] { 0, 0, 0, 0x18, 0x66, 0x74, 0x79, 0x70, 0x69, 0x73, 0x6F, 0x6D };
+        File.WriteAllBytes(tmp.Path("clip.mp4.locked"), mp4.Select(b => (byte)(b ^ 0x33)).ToArray());
+        Assert.Equal(0x33, service.TryXorDecrypt(tmp.Path("clip.mp4.locked"), ".mp4", tmp.Path("out", "clip.mp4")).Key);
+        Assert.Equal(mp4, File.ReadAllBytes(tmp.Path("out", "clip.mp4")));
         File.WriteAllBytes(tmp.Path("tiny.locked"), [0x01]);
         Assert.False(service.TryXorDecrypt(tmp.Path("tiny.locked"), ".png", tmp.Path("x")).Success);
     }
@@ -56,6 +60,9 @@ public class SecurityTests
         Assert.Equal(new[] { "a.txt", Path.Combine("sub", "b.txt") }, seen.Order());
         Assert.Equal("b", File.ReadAllText(tmp.Path("target", "sub", "b.txt")));
         Assert.Equal((0, 0), await new RansomwareRecoveryService().RestoreFromShadowAsync(device, "Nowhere", tmp.Path("t2"), null));
+        // Without Windows' WMI the shadow-copy query fails, which must not read as "no shadow copies".
+        if (!OperatingSystem.IsWindows())
+            await Assert.ThrowsAsync<InvalidOperationException>(() => new RansomwareRecoveryService().ListShadowCopiesAsync());
     }
 
     [Fact]

@@ -34,6 +34,8 @@ public sealed class FileBackupEngine : IBackupEngine
 
         var sessions = new List<ShadowCopySession>();
         BackupResult partialResult;
+        // Set once the archive file is opened and cleared once its manifest is written.
+        string? unfinishedArchive = null;
 
         try
         {
@@ -101,6 +103,7 @@ public sealed class FileBackupEngine : IBackupEngine
             // ---- 3. Stream into zip ------------------------------------------
             using (var zip = new ZipArchiveWriter(workingArchive, MapLevel(job.Compression)))
             {
+                unfinishedArchive = archivePath;
                 foreach (var (rootSrc, fullPath, length) in sourceFiles)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -108,6 +111,10 @@ public sealed class FileBackupEngine : IBackupEngine
 
                     var destRoot = volumeMapping is null ? rootSrc : ReverseTranslateRoot(rootSrc, volumeMapping);
                     var rel = Path.GetRelativePath(rootSrc, fullPath).Replace('\\', '/');
+                    // With several sources the entry keeps the source's full path (drive colon dropped), so
+                    // files at the same relative path under two sources stay apart.
+                    if (job.Sources.Count > 1)
+                        rel = Path.Combine(destRoot, rel).Replace(":", "").Replace('\\', '/').TrimStart('/');
 
                     progress?.Report(new BackupProgress
                     {
@@ -209,6 +216,7 @@ public sealed class FileBackupEngine : IBackupEngine
 
             // ---- 6. Persist manifest (sidecar + already embedded in archive) -
             await File.WriteAllTextAsync(manifestPath, JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }), cancellationToken).ConfigureAwait(false);
+            unfinishedArchive = null;
 
             // ---- 7. Retention ------------------------------------------------
             if (job.Retention.AutoApply)
@@ -244,6 +252,10 @@ public sealed class FileBackupEngine : IBackupEngine
         }
         finally
         {
+            // A run that stopped before its manifest was written leaves neither archive nor working files.
+            if (unfinishedArchive != null)
+                foreach (var leftover in new[] { unfinishedArchive, unfinishedArchive + ".raw", unfinishedArchive + ".obk2", unfinishedArchive + ".raw.obk2", Path.ChangeExtension(unfinishedArchive, ".manifest.json") })
+                    try { File.Delete(leftover); } catch { }
             foreach (var s in sessions)
             {
                 try { await s.DisposeAsync().ConfigureAwait(false); }
@@ -311,7 +323,7 @@ public sealed class FileBackupEngine : IBackupEngine
                     Stage = "Restoring"
                 });
 
-                var outPath = Path.Combine(restoreTargetRoot, entry.FullName);
+                var outPath = OutputPath(restoreTargetRoot, entry.FullName);
                 var parent = Path.GetDirectoryName(outPath);
                 if (!string.IsNullOrEmpty(parent)) Directory.CreateDirectory(parent);
 
@@ -376,7 +388,7 @@ public sealed class FileBackupEngine : IBackupEngine
                 cancellationToken.ThrowIfCancellationRequested();
                 counter++;
                 progress?.Report(new BackupProgress { Stage = "Restoring", CurrentFile = entry.FullName, BytesProcessed = processed, TotalBytes = total, FilesProcessed = counter - 1, TotalFiles = entries.Count });
-                var outPath = Path.Combine(restoreTargetRoot, entry.FullName);
+                var outPath = OutputPath(restoreTargetRoot, entry.FullName);
                 Directory.CreateDirectory(Path.GetDirectoryName(outPath) ?? restoreTargetRoot);
                 await using var src = entry.Open();
                 await using var dst = new FileStream(outPath, FileMode.Create, FileAccess.Write);
@@ -406,11 +418,13 @@ public sealed class FileBackupEngine : IBackupEngine
         int totalFiles = 0;
         for (int i = 0; i < archivePaths.Count; i++)
         {
+            // The callbacks may run after the loop moved on, so they read this iteration's own number.
+            var setNumber = i + 1;
             var innerProgress = progress is null ? null : new Progress<BackupProgress>(p =>
             {
                 progress.Report(new BackupProgress
                 {
-                    Stage = $"체인 [{i + 1}/{archivePaths.Count}] {p.Stage}",
+                    Stage = $"체인 [{setNumber}/{archivePaths.Count}] {p.Stage}",
                     CurrentFile = p.CurrentFile,
                     BytesProcessed = p.BytesProcessed,
                     TotalBytes = p.TotalBytes,
@@ -483,6 +497,17 @@ public sealed class FileBackupEngine : IBackupEngine
             if (tempDecrypted != null && File.Exists(tempDecrypted)) { try { File.Delete(tempDecrypted); } catch { } }
             if (tempUnwrapped != null && File.Exists(tempUnwrapped)) { try { File.Delete(tempUnwrapped); } catch { } }
         }
+    }
+
+    /// <summary>Where an entry is restored; an entry name that leads out of the restore folder is refused.</summary>
+    private static string OutputPath(string restoreTargetRoot, string entryName)
+    {
+        var root = Path.GetFullPath(restoreTargetRoot);
+        if (!Path.EndsInDirectorySeparator(root)) root += Path.DirectorySeparatorChar;
+        var outPath = Path.GetFullPath(Path.Combine(root, entryName));
+        if (!outPath.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            throw new IOException($"Archive entry '{entryName}' lies outside the restore folder.");
+        return outPath;
     }
 
     private static bool IsEncrypted(string archivePath)

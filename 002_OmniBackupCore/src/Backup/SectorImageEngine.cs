@@ -47,6 +47,9 @@ public sealed partial class SectorImageEngine : IBackupEngine
         // others are ignored.
         if (!source.StartsWith("\\\\.\\PhysicalDrive", StringComparison.OrdinalIgnoreCase))
             return new BackupResult { Status = BackupStatus.Failed, JobId = job.Id, ErrorMessage = "Source must be a \\\\.\\PhysicalDriveN device path." };
+        // Checked before the disk is read, so no unencrypted image is written for a job that must be encrypted.
+        if (job.EncryptionEnabled && string.IsNullOrEmpty(job.RuntimePassword))
+            return new BackupResult { Status = BackupStatus.Failed, JobId = job.Id, ErrorMessage = "Encryption enabled but no runtime password supplied." };
 
         Directory.CreateDirectory(job.DestinationPath);
         // Local time to the second, so two runs of the same job within one second produce the same
@@ -121,8 +124,7 @@ public sealed partial class SectorImageEngine : IBackupEngine
                 // shrinks to the remaining bytes.
                 var toRead = (int)Math.Min(ChunkBytes, totalBytes - processed);
                 var read = await deviceStream.ReadAsync(buffer.AsMemory(0, toRead), ct).ConfigureAwait(false);
-                // A short device stops the copy early; processed then stays below totalBytes and
-                // the result still reports success.
+                // A short device stops the copy early; the check after the loop fails the job.
                 if (read <= 0) break;
                 await outStream.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
                 hash.AppendData(buffer, 0, read);
@@ -135,6 +137,8 @@ public sealed partial class SectorImageEngine : IBackupEngine
                     CurrentFile = $"sector @ {processed / 1024.0 / 1024.0:F0} MB",
                 });
             }
+            if (processed < totalBytes)
+                throw new IOException($"The device returned {processed:N0} of {totalBytes:N0} bytes; the image is incomplete.");
         }
 
         // The hash is lowercase hex; VerifyImage compares case-insensitively.
@@ -146,10 +150,6 @@ public sealed partial class SectorImageEngine : IBackupEngine
         // Encrypt if requested
         if (job.EncryptionEnabled)
         {
-            // Checked only after the whole disk was copied, so a missing password leaves the
-            // ".raw" file and its sidecar behind.
-            if (string.IsNullOrEmpty(job.RuntimePassword))
-                throw new InvalidOperationException("Encryption enabled but no runtime password supplied.");
             progress?.Report(new BackupProgress { Stage = "Encrypting", CurrentFile = Path.GetFileName(outPath), BytesProcessed = processed, TotalBytes = totalBytes });
             await using (var raw = new FileStream(workingPath, FileMode.Open, FileAccess.Read))
             await using (var encOut = new FileStream(outPath, FileMode.Create, FileAccess.Write))

@@ -62,7 +62,11 @@ public sealed class SettingsService
             var json = File.ReadAllText(_jobsPath);
             return JsonSerializer.Deserialize<List<BackupJob>>(json, JsonOptions) ?? new();
         }
-        catch { return new(); }
+        catch (Exception ex)
+        {
+            // Not read as "no jobs", which the next SaveJobs would write over the stored ones.
+            throw new InvalidDataException($"The jobs file '{_jobsPath}' could not be read: {ex.Message}", ex);
+        }
     }
 
     public void SaveJobs(IEnumerable<BackupJob> jobs)

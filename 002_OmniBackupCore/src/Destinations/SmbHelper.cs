@@ -48,11 +48,11 @@ public static class SmbHelper
         var nr = new NETRESOURCE { dwType = RESOURCETYPE_DISK, lpRemoteName = share };
         // CONNECT_TEMPORARY keeps the connection out of the saved user profile.
         var rc = WNetAddConnection2W(ref nr, password!, user, CONNECT_TEMPORARY);
-        // On 1219 an existing session to the server is used with its own credentials, and
-        // disposing the returned handle still cancels that connection.
+        // On 1219 an existing session to the server is used with its own credentials; it was made
+        // elsewhere, so the returned handle leaves it open.
         if (rc != 0 && rc != 1219) // 1219 = ERROR_SESSION_CREDENTIAL_CONFLICT (already connected)
             throw new InvalidOperationException($"WNetAddConnection2 failed (error {rc}) for '{share}'.");
-        return new SmbConnection(share);
+        return rc == 1219 ? NullDisposable.Instance : new SmbConnection(share);
     }
 
     private static string ExtractShare(string uncPath)

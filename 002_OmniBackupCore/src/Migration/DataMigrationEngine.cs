@@ -131,8 +131,8 @@ public sealed class DataMigrationEngine
         // Starts at the resumed completed count so progress continues from where the earlier
         // session stopped.
         long filesProcessed = completed.Count;
-        // Earlier failures are counted again, and they are not removed from filesToProcess, so a
-        // retried file that now succeeds still leaves its old entry in FailedFiles and failures.
+        // Earlier failures are counted again until their file is retried below, which drops the old
+        // entry.
         long filesFailed = checkpoint?.FailedFiles.Count ?? 0;
         long filesSkipped = 0;
         var failures = new List<(string, string)>(
@@ -204,12 +204,26 @@ public sealed class DataMigrationEngine
             string? copyError = null;
             // RetryCount 0 means one attempt; RetryCount 2 means up to three attempts with 500 ms
             // between them.
-            for (int attempt = 0; attempt <= job.RetryCount && !ct.IsCancellationRequested; attempt++)
+            try
             {
-                if (attempt > 0) await Task.Delay(500, ct).ConfigureAwait(false);
-                (copied, copyError) = await CopyOneAsync(srcFile, resolvedDst, job, fileLen, bufSize, destHashCache, ct);
-                if (copied) break;
+                for (int attempt = 0; attempt <= job.RetryCount && !ct.IsCancellationRequested; attempt++)
+                {
+                    if (attempt > 0) await Task.Delay(500, ct).ConfigureAwait(false);
+                    (copied, copyError) = await CopyOneAsync(srcFile, resolvedDst, job, fileLen, bufSize, destHashCache, ct);
+                    if (copied) break;
+                }
             }
+            catch (OperationCanceledException)
+            {
+                // A cancel during a copy or a retry delay stops the run as the check above does, so
+                // the checkpoint below is saved.
+                result.WasCancelled = true;
+                break;
+            }
+
+            // This attempt's outcome replaces an earlier session's failure of the same file.
+            if (failures.RemoveAll(f => string.Equals(f.Item1, srcFile, StringComparison.OrdinalIgnoreCase)) > 0)
+                filesFailed--;
 
             if (copied)
             {
@@ -274,26 +288,22 @@ public sealed class DataMigrationEngine
             Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
 
             // ---- 중복 제거: 존재하는 해시 → 하드링크 ----
+            string? hash = null;
             if (job.EnableDedup && fileLen > 0)
             {
-                var hash = ComputeHash(src, HashAlgorithmType.SHA256);
+                hash = ComputeHash(src, HashAlgorithmType.SHA256);
                 if (destHashCache.TryGetValue(hash, out var existing))
                 {
+                    if (string.Equals(existing, dst, StringComparison.OrdinalIgnoreCase)) return (true, null);
                     // 같은 볼륨이면 하드링크
-                    if (!string.Equals(existing, dst, StringComparison.OrdinalIgnoreCase) &&
-                        string.Equals(Path.GetPathRoot(dst), Path.GetPathRoot(existing), StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(Path.GetPathRoot(dst), Path.GetPathRoot(existing), StringComparison.OrdinalIgnoreCase))
                     {
                         // CreateHardLinkW fails if the target name exists, so the old file is
-                        // removed first. Its return value is not checked, so a failed link still
-                        // returns success.
+                        // removed first. A failed link, or another volume, falls through to a copy.
                         if (File.Exists(dst)) File.Delete(dst);
-                        CreateHardLinkW(dst, existing, nint.Zero);
+                        if (CreateHardLinkW(dst, existing, nint.Zero)) return (true, null);
                     }
-                    return (true, null);
                 }
-                // Recorded before the copy, so a later identical source file in this run links to
-                // this destination.
-                destHashCache[hash] = dst;
             }
 
             // ---- 표준 복사 (WriteThrough or 일반) ----
@@ -321,9 +331,17 @@ public sealed class DataMigrationEngine
             }
             catch { /* 속성 복원 실패: 치명적이지 않음 */ }
 
+            // Recorded only once the copy is complete and verified, so a later identical source
+            // file in this run links to a good file.
+            if (hash != null) destHashCache[hash] = dst;
             return (true, null);
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException)
+        {
+            // The destination was opened for writing, so what is there is partial.
+            try { File.Delete(dst); } catch { }
+            throw;
+        }
         catch (Exception ex)
         {
             return (false, ex.Message);

@@ -20,7 +20,7 @@ public static class ShellIntegrationService
         {
             // Only the all-files key is checked, so a half-finished install that created the file
             // key counts as installed.
-            var fileKey = Registry.ClassesRoot.OpenSubKey($@"*\shell\{AppName}");
+            using var fileKey = Registry.ClassesRoot.OpenSubKey($@"*\shell\{AppName}");
             return fileKey is not null;
         }
     }

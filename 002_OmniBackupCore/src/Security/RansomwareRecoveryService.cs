@@ -34,9 +34,13 @@ public sealed class RansomwareRecoveryService
                     obj.Dispose();
                 }
             }
-            catch { }
-            // Newest copies come first. If the WMI query throws, whatever was read so far is still
-            // returned and sorted.
+            catch (Exception ex)
+            {
+                // A failed query (no WMI, no administrator rights) reaches the caller instead of
+                // reading as "no shadow copies".
+                throw new InvalidOperationException($"Shadow copies could not be listed: {ex.Message}", ex);
+            }
+            // Newest copies come first.
             return result.OrderByDescending(x => x.CreatedAt).ToList();
         });
     }
@@ -87,10 +91,11 @@ public sealed class RansomwareRecoveryService
             return new XorDecryptResult(false, 0, $"'{originalExt}' 형식의 매직 바이트를 알 수 없습니다.");
 
         byte[] fileHead;
+        var offset = MagicOffsets.GetValueOrDefault(originalExt);
         try
         {
             using var fs = File.OpenRead(encryptedFile);
-            fileHead = new byte[magic.Length];
+            fileHead = new byte[offset + magic.Length];
             // A file shorter than the signature cannot be tested, so it is rejected here before
             // the key search.
             if (fs.Read(fileHead, 0, fileHead.Length) < fileHead.Length)
@@ -112,7 +117,7 @@ public sealed class RansomwareRecoveryService
                 // byte. For example, an encrypted first byte of 0xAA against an expected 0xFF
                 // gives key 0x55, since 0xAA ^ 0x55 = 0xFF. Every later signature byte must agree
                 // with that same key.
-                if ((fileHead[i] ^ key) != magic[i]) { match = false; break; }
+                if ((fileHead[offset + i] ^ key) != magic[i]) { match = false; break; }
             }
             if (match)
             {
@@ -155,7 +160,8 @@ public sealed class RansomwareRecoveryService
         var result = new List<(string, string)>();
         try
         {
-            foreach (var f in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
+            // Folders that cannot be read are passed over, so the rest of the tree is still scanned.
+            foreach (var f in Directory.EnumerateFiles(folder, "*", new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
             {
                 // Only the last extension is checked, and it keeps its leading dot to match the
                 // set entries. For "a.docx.locked" that is ".locked".
@@ -191,7 +197,16 @@ public sealed class RansomwareRecoveryService
         { ".exe",  new byte[]{0x4D,0x5A} },
         { ".dll",  new byte[]{0x4D,0x5A} },
         { ".psd",  new byte[]{0x38,0x42,0x50,0x53} },
-        { ".mp4",  new byte[]{0x00,0x00,0x00,0x20,0x66,0x74,0x79,0x70} },
+        { ".mp4",  new byte[]{0x66,0x74,0x79,0x70} },
+    };
+
+    /// <summary>
+    /// Where a signature starts when not at the first byte: an MP4's "ftyp" follows the 4-byte size
+    /// of its first box, which varies from file to file.
+    /// </summary>
+    private static readonly Dictionary<string, int> MagicOffsets = new(StringComparer.OrdinalIgnoreCase)
+    {
+        { ".mp4", 4 },
     };
 
     private static readonly HashSet<string> KnownRansomwareExtensions = new(StringComparer.OrdinalIgnoreCase)
