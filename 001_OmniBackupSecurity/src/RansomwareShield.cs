@@ -89,6 +89,8 @@ public sealed class RansomwareShield
     private static void WriteIntegritySidecar(string archivePath)
     {
         var hash = Sha256Hasher.HashFile(archivePath);
+        // A sidecar from an earlier Protect is read-only and hidden, which a rewrite would fail on.
+        if (File.Exists(archivePath + ".integrity")) File.SetAttributes(archivePath + ".integrity", FileAttributes.Normal);
         File.WriteAllText(archivePath + ".integrity", hash);
         File.SetAttributes(archivePath + ".integrity", FileAttributes.ReadOnly | FileAttributes.Hidden);
     }
