@@ -164,10 +164,14 @@ internal sealed class BitcoinDonationWindow : Window
 
     private void Copy()
     {
-        // Clipboard.SetText can throw when another process holds the clipboard open. That failure
-        // is swallowed, and the confirmation is still shown even if nothing was copied.
-        try { Clipboard.SetText(BitcoinAddress); } catch { /* clipboard locked */ }
-        _feedback.Text = "Bitcoin address copied! 🙏";
+        // Clipboard.SetText can throw when another process holds the clipboard open; the
+        // confirmation is shown only when the address was copied.
+        try
+        {
+            Clipboard.SetText(BitcoinAddress);
+            _feedback.Text = "Bitcoin address copied! 🙏";
+        }
+        catch { _feedback.Text = "The clipboard is in use by another program; please try again."; }
     }
 
     /// <summary>

@@ -275,7 +275,8 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
     /// <summary>실패 항목 재시도</summary>
     private async void OnRetryFailedClicked(object sender, RoutedEventArgs e)
     {
-        if (_lastFailures.Count == 0) return;
+        // Like Start, Retry does nothing while a run or another retry holds _cts.
+        if (_lastFailures.Count == 0 || _cts != null) return;
         var src = SourcePath.Text.Trim();
         var dst = DestPath.Text.Trim();
         if (string.IsNullOrEmpty(src) || string.IsNullOrEmpty(dst)) return;
@@ -311,10 +312,14 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
 
             try
             {
-                // For a file at the root of dst, GetDirectoryName returns dst itself, which
-                // CreateDirectory accepts even when it already exists.
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target)!);
-                System.IO.File.Copy(file, target, true);
+                // The copy runs off the UI thread, so the window stays responsive and Cancel is
+                // handled between files. For a file at the root of dst, GetDirectoryName returns dst
+                // itself, which CreateDirectory accepts even when it already exists.
+                await Task.Run(() =>
+                {
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target)!);
+                    System.IO.File.Copy(file, target, true);
+                });
             }
             catch (Exception ex)
             {

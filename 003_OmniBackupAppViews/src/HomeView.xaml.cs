@@ -59,7 +59,7 @@ public partial class HomeView : UserControl
             // All data is gathered before the dialog opens. Cancelling it writes nothing.
             if (dlg.ShowDialog() == true)
             {
-                var html = ReportService.ExportSystemStatus(jobs, disks, logs, Localizer.Translate);
+                var html = ReportService.ExportSystemStatus(jobs, disks, backups, logs, Localizer.Translate);
                 File.WriteAllText(dlg.FileName, html, Encoding.UTF8);
 
                 // Open the report
@@ -172,6 +172,11 @@ public partial class HomeView : UserControl
             // Status and time are set before saving so the stored job reflects this run.
             App.Host.PersistJobs();
             App.Host.RaiseBackupCompleted(job, result);
+        }
+        catch (Exception ex)
+        {
+            QuickStatus.Text = Localizer.TranslateFormat("Home.ResultFailed", ex.Message);
+            mw?.SetTaskbarProgress(0);
         }
         finally
         {

@@ -21,7 +21,9 @@ public class ReportTests
         };
         var logs = string.Join("\n", Enumerable.Range(1, 250).Select(i => $"line {i}")) + "\n[Error] a < b";
 
-        var html = ReportService.ExportSystemStatus(jobs, disks, logs, key => $"[{key}]");
+        var sets = new List<BackupSetSummary> { new() { JobId = jobs[1].Id, Type = BackupType.Full, FileCount = 1234, TotalBytes = 3 << 20 } };
+
+        var html = ReportService.ExportSystemStatus(jobs, disks, sets, logs, key => $"[{key}]");
 
         Assert.Contains("<li>[Report.Summary.TotalJobs]: 2</li>", html);
         Assert.Contains("<li>[Report.Summary.Encrypted]: 1</li>", html);
@@ -31,6 +33,7 @@ public class ReportTests
         Assert.Contains("Photos &amp; Videos", html);
         Assert.Contains(@"C:\Docs → D:\Backups", html);
         Assert.Contains("<td>Samsung SSD 990</td><td>1024.0 GB</td><td>Gpt</td><td>Good</td><td>NVMe</td>", html);
+        Assert.Contains("<td>Photos &amp; Videos</td><td>Full</td><td>1,234</td><td>3.0 MB</td>", html);
         Assert.Contains("[Error] a &lt; b", html);
         Assert.DoesNotContain("line 50\n", html);
         Assert.Contains("[Report.Section.RecentLogs]", html);

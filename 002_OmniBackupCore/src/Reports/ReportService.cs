@@ -11,11 +11,12 @@ public static class ReportService
     private const int RecentLogLines = 200;
 
     /// <summary>
-    /// One HTML page with a summary of the jobs, a jobs table, a disks table and the recent log.
+    /// One HTML page with a summary of the jobs, a jobs table, a disks table, the backup sets found in
+    /// the jobs' destinations and the recent log.
     /// Headings come from <paramref name="translate"/> under the Report.* keys; every value is
     /// HTML-encoded.
     /// </summary>
-    public static string ExportSystemStatus(IReadOnlyList<BackupJob> jobs, IReadOnlyList<PhysicalDiskSummary> disks, string logs, Func<string, string> translate)
+    public static string ExportSystemStatus(IReadOnlyList<BackupJob> jobs, IReadOnlyList<PhysicalDiskSummary> disks, IReadOnlyList<BackupSetSummary> backups, string logs, Func<string, string> translate)
     {
         string T(string key) => WebUtility.HtmlEncode(translate(key));
         static string E(object? value) => WebUtility.HtmlEncode(value?.ToString() ?? string.Empty);
@@ -49,6 +50,14 @@ public static class ReportService
         sb.AppendLine($"<h2>{T("Report.Section.DiskInfo")}</h2>");
         AppendTable(sb, ["#", T("Report.Table.Label"), T("Report.Table.Capacity"), T("Report.Table.Style"), T("Report.Table.Health"), T("Report.Table.BusType")],
             disks.Select(d => new[] { E(d.Number), E(d.Model), E($"{d.SizeBytes / 1024.0 / 1024 / 1024:F1} GB"), E(d.Style), E(d.Health), E(d.BusType) }));
+
+        sb.AppendLine($"<h2>{T("Report.Title.History")}</h2>");
+        AppendTable(sb, [T("Report.Table.Date"), T("Report.Table.JobName"), T("Report.Table.Type"), T("Report.Table.Files"), T("Report.Table.Size")],
+            backups.OrderByDescending(b => b.CreatedAt).Select(b => new[]
+            {
+                E(b.CreatedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm")), E(jobs.FirstOrDefault(j => j.Id == b.JobId)?.Name), E(b.Type),
+                E(b.FileCount.ToString("N0")), E($"{b.TotalBytes / 1024.0 / 1024:F1} MB"),
+            }));
 
         var recent = logs.Split('\n').Select(l => l.TrimEnd('\r')).TakeLast(RecentLogLines);
         sb.AppendLine($"<h2>{T("Report.Section.RecentLogs")}</h2>");

@@ -414,7 +414,7 @@ public static class Localizer
     public static string Part_Surface => Translate("Part.Surface");
     public static string Part_Benchmark => Translate("Part.Benchmark");
     public static string Part_SecureWipe => Translate("Part.SecureWipe");
-    public static string Part_Mbr2Gpt => Translate("");
+    public static string Part_Mbr2Gpt => Translate("Part.Mbr2Gpt");
 
     // ── Restore ──
     public static string Restore_Title => Translate("Restore.Title");
