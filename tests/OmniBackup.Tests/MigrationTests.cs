@@ -148,7 +148,8 @@ public class MigrationTests
         tmp.Write("src/sub/blocked.txt", "b");
         Directory.CreateDirectory(tmp.Path("dst", "sub", "blocked.txt"));
         var job = NewJob(tmp);
-        (job.RetryCount, job.BufferSizeMb) = (3, 1);
+        job.RetryCount = 3;
+        job.BufferSizeMb = 1;
         using var cts = new CancellationTokenSource();
         cts.CancelAfter(250);
 

@@ -222,7 +222,7 @@ public sealed class DataMigrationEngine
             }
 
             // This attempt's outcome replaces an earlier session's failure of the same file.
-            if (failures.RemoveAll(f => string.Equals(f.Item1, srcFile, StringComparison.OrdinalIgnoreCase)) > 0)
+            if (checkpoint != null && failures.RemoveAll(f => string.Equals(f.Item1, srcFile, StringComparison.OrdinalIgnoreCase)) > 0)
                 filesFailed--;
 
             if (copied)
