@@ -8,7 +8,7 @@ public class PresetTests
     [Fact]
     public void Every_preset_comes_from_the_user_folders_and_has_its_labels_in_the_english_pack()
     {
-        var langFile = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "003_OmniBackupAppViews", "lang", "en-US.json");
+        var langFile = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "src", "OmniBackup.App", "lang", "en-US.json");
         var labels = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(langFile))!;
         var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 
