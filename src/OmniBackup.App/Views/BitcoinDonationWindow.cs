@@ -23,7 +23,7 @@ internal sealed class BitcoinDonationWindow : Window
 
     private static readonly Brush Bg     = Frozen("#1A1B1F");
     private static readonly Brush Card   = Frozen("#2D2F36");
-    private static readonly Brush Border_ = Frozen("#3A3C44");
+    private static readonly Brush Edge   = Frozen("#3A3C44");
     private static readonly Brush Fg     = Frozen("#ECECEC");
     private static readonly Brush Dim    = Frozen("#9AA0A6");
     private static readonly Brush Accent = Frozen("#4DA6FF");
@@ -101,7 +101,7 @@ internal sealed class BitcoinDonationWindow : Window
         var addrBorder = new Border
         {
             Background      = Card,
-            BorderBrush     = Border_,
+            BorderBrush     = Edge,
             BorderThickness = new Thickness(1),
             CornerRadius    = new CornerRadius(6),
             Padding         = new Thickness(10, 8, 10, 8),
@@ -147,7 +147,7 @@ internal sealed class BitcoinDonationWindow : Window
             Padding = new Thickness(14, 6, 14, 6),
             Background = Card,
             Foreground = Fg,
-            BorderBrush = Border_,
+            BorderBrush = Edge,
             BorderThickness = new Thickness(1),
             Cursor = System.Windows.Input.Cursors.Hand,
         };

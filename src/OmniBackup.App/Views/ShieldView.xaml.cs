@@ -171,9 +171,8 @@ public partial class ShieldView : UserControl
         var progress = new Progress<string>(f =>
             Dispatcher.Invoke(() => ShadowStatus.Text = "복원 중: " + f));
 
-        // rec and fail are the restored and failed file counts shown in the completion message.
-        var (rec, fail) = await _recovery.RestoreFromShadowAsync(sel.Entry.DeviceObject, src, tgt, progress);
-        ShadowStatus.Text = $"✅ 완료 — 복원: {rec}개, 실패: {fail}개";
+        var (restored, failed) = await _recovery.RestoreFromShadowAsync(sel.Entry.DeviceObject, src, tgt, progress);
+        ShadowStatus.Text = $"✅ 완료 — 복원: {restored}개, 실패: {failed}개";
     }
 
     // --- XOR 복호화 ---

@@ -34,12 +34,12 @@ public sealed class BackupCatalog
 
                 // For "set1.manifest.json" the archive base becomes "set1"; the suffix check is
                 // case-insensitive to match the pattern search.
-                string? archivePath = manifestFile.EndsWith(".manifest.json", StringComparison.OrdinalIgnoreCase)
+                string archiveBase = manifestFile.EndsWith(".manifest.json", StringComparison.OrdinalIgnoreCase)
                     ? manifestFile[..^".manifest.json".Length]
                     : Path.ChangeExtension(manifestFile, null);
 
-                string wimCandidate = archivePath + ".wim";
-                string obkCandidate = archivePath + ".obk";
+                string wimCandidate = archiveBase + ".wim";
+                string obkCandidate = archiveBase + ".obk";
                 // A .wim file wins when present; otherwise the .obk path is used even if that file
                 // does not exist.
                 string chosen = File.Exists(wimCandidate) ? wimCandidate : obkCandidate;

@@ -33,7 +33,7 @@ public sealed class FileBackupEngine : IBackupEngine
         _logger.Info($"Starting backup job '{job.Name}' (type={job.Type}, sources={job.Sources.Count}, vss={job.UseVolumeShadowCopy}, encrypt={job.EncryptionEnabled}).");
 
         var sessions = new List<ShadowCopySession>();
-        BackupResult partialResult;
+        BackupResult result;
         // Set once the archive file is opened and cleared once its manifest is written.
         string? unfinishedArchive = null;
 
@@ -228,7 +228,7 @@ public sealed class FileBackupEngine : IBackupEngine
             var duration = DateTimeOffset.UtcNow - started;
             _logger.Info($"Backup '{job.Name}' completed: {manifest.FileCount} files, {processedBytes:N0} bytes, {duration.TotalSeconds:F1}s.");
 
-            partialResult = new BackupResult
+            result = new BackupResult
             {
                 Status = BackupStatus.Succeeded,
                 JobId = job.Id,
@@ -243,12 +243,12 @@ public sealed class FileBackupEngine : IBackupEngine
         catch (OperationCanceledException)
         {
             _logger.Warn($"Backup '{job.Name}' cancelled.");
-            partialResult = new BackupResult { Status = BackupStatus.Cancelled, JobId = job.Id, Duration = DateTimeOffset.UtcNow - started };
+            result = new BackupResult { Status = BackupStatus.Cancelled, JobId = job.Id, Duration = DateTimeOffset.UtcNow - started };
         }
         catch (Exception ex)
         {
             _logger.Error($"Backup '{job.Name}' failed.", ex);
-            partialResult = new BackupResult { Status = BackupStatus.Failed, JobId = job.Id, Duration = DateTimeOffset.UtcNow - started, Error = ex, ErrorMessage = ex.Message };
+            result = new BackupResult { Status = BackupStatus.Failed, JobId = job.Id, Duration = DateTimeOffset.UtcNow - started, Error = ex, ErrorMessage = ex.Message };
         }
         finally
         {
@@ -265,7 +265,7 @@ public sealed class FileBackupEngine : IBackupEngine
             job.RuntimePassword = null;
         }
 
-        return partialResult;
+        return result;
     }
 
     // ---------------------------------------------------------------- restore

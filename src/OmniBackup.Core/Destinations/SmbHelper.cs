@@ -59,10 +59,10 @@ public static class SmbHelper
     {
         if (!uncPath.StartsWith(@"\\")) return uncPath;
         // \\server\share\... → \\server\share
-        var server = uncPath.IndexOf('\\', 2);
-        if (server < 0) return uncPath;
-        var share = uncPath.IndexOf('\\', server + 1);
-        if (share >= 0) return uncPath[..share];
+        var serverEnd = uncPath.IndexOf('\\', 2);
+        if (serverEnd < 0) return uncPath;
+        var shareEnd = uncPath.IndexOf('\\', serverEnd + 1);
+        if (shareEnd >= 0) return uncPath[..shareEnd];
         return uncPath;
     }
 
