@@ -46,11 +46,11 @@ public static class Localizer
     {
         var baseDir = AppContext.BaseDirectory;
         var path = Path.Combine(baseDir, "lang", lang + ".json");
-        if (!System.IO.File.Exists(path))
+        if (!File.Exists(path))
             return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            var json = System.IO.File.ReadAllText(path, System.Text.Encoding.UTF8);
+            var json = File.ReadAllText(path, System.Text.Encoding.UTF8);
             var dict = JsonSerializer.Deserialize<Dictionary<string, string>>(json, _jsonOpts);
             return dict != null
                 ? new Dictionary<string, string>(dict, StringComparer.OrdinalIgnoreCase)

@@ -13,7 +13,7 @@ namespace OmniBackup.App.Views;
 /// <summary>
 /// DataMigrationView — 데이터 이관 화면 (Copy / Sync / Merge / Resume)
 /// </summary>
-public partial class DataMigrationView : System.Windows.Controls.UserControl
+public partial class DataMigrationView : UserControl
 {
     private CancellationTokenSource? _cts;
     private string _currentMode = "copy";
@@ -24,7 +24,7 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
         InitializeComponent();
 
         // 셸 인자 처리
-        Loaded += (_, _) => OmniBackup.App.App.HandleShellArgs(this);
+        Loaded += (_, _) => App.HandleShellArgs(this);
     }
 
     public void PreFillSource(string path) => SourcePath.Text = path;
@@ -33,22 +33,22 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
     /// Each read builds a new engine, so RunJobAsync uses a separate instance per call. No engine
     /// state carries over between runs.
     /// </summary>
-    private OmniBackup.Core.Migration.DataMigrationEngine Engine =>
-        new OmniBackup.Core.Migration.DataMigrationEngine(App.Host.Logger);
+    private DataMigrationEngine Engine =>
+        new DataMigrationEngine(App.Host.Logger);
 
     // ── 모드 전환 ──
     private void OnModeChanged(object sender, RoutedEventArgs e)
     {
-        if (sender is not System.Windows.Controls.RadioButton rb) return;
+        if (sender is not RadioButton rb) return;
         // Every mode button raises Checked, including the one checked at startup. A missing Tag is
         // treated as copy.
         _currentMode = rb.Tag as string ?? "copy";
 
-        MergeCard.Visibility = _currentMode == "merge" ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-        SyncCard.Visibility = _currentMode == "sync" ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-        ResumeCard.Visibility = _currentMode == "resume" ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-        PathsCard.Visibility = _currentMode == "resume" ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-        OptionsCard.Visibility = _currentMode == "resume" ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+        MergeCard.Visibility = _currentMode == "merge" ? Visibility.Visible : Visibility.Collapsed;
+        SyncCard.Visibility = _currentMode == "sync" ? Visibility.Visible : Visibility.Collapsed;
+        ResumeCard.Visibility = _currentMode == "resume" ? Visibility.Visible : Visibility.Collapsed;
+        PathsCard.Visibility = _currentMode == "resume" ? Visibility.Collapsed : Visibility.Visible;
+        OptionsCard.Visibility = _currentMode == "resume" ? Visibility.Collapsed : Visibility.Visible;
 
         StartBtn.Content = _currentMode switch
         {
@@ -63,14 +63,14 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
     // ── 폴더 선택 ──
     private void OnPickSourceClicked(object sender, RoutedEventArgs e)
     {
-        var dlg = new Microsoft.Win32.OpenFolderDialog { Title = Localizer.Translate("Migration.PickSource") };
+        var dlg = new OpenFolderDialog { Title = Localizer.Translate("Migration.PickSource") };
         if (dlg.ShowDialog() == true)
             SourcePath.Text = dlg.FolderName;
     }
 
     private void OnPickDestClicked(object sender, RoutedEventArgs e)
     {
-        var dlg = new Microsoft.Win32.OpenFolderDialog { Title = Localizer.Translate("Migration.PickDest") };
+        var dlg = new OpenFolderDialog { Title = Localizer.Translate("Migration.PickDest") };
         if (dlg.ShowDialog() == true)
             DestPath.Text = dlg.FolderName;
     }
@@ -87,8 +87,8 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
         var all = CopyCheckpoint.LoadAll();
         if (all.Count == 0)
         {
-            System.Windows.MessageBox.Show(Localizer.Translate("Migration.NoCheckpoints"), "OmniBackup",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            MessageBox.Show(Localizer.Translate("Migration.NoCheckpoints"), "OmniBackup",
+                MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
         // Checkpoints are listed newest first, ordered by the time they were saved.
@@ -111,8 +111,8 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
         {
             if (CheckpointList.SelectedItem is not CheckpointDisplay item)
             {
-                System.Windows.MessageBox.Show(Localizer.Translate("Migration.SelectCheckpoint"), "OmniBackup",
-                    System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                MessageBox.Show(Localizer.Translate("Migration.SelectCheckpoint"), "OmniBackup",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
             checkpoint = item.Checkpoint;
@@ -124,8 +124,8 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
         var dst = DestPath.Text.Trim();
         if (string.IsNullOrEmpty(src) || string.IsNullOrEmpty(dst))
         {
-            System.Windows.MessageBox.Show(Localizer.Translate("Migration.PathRequired"), "OmniBackup",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            MessageBox.Show(Localizer.Translate("Migration.PathRequired"), "OmniBackup",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -139,13 +139,13 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
                 2 => ConflictRule.AutoRename,
                 _ => ConflictRule.OverwriteAlways,
             },
-            VerifyHash = (HashVerify.SelectedIndex switch
+            VerifyHash = HashVerify.SelectedIndex switch
             {
                 1 => HashAlgorithmType.Xxh3,
                 2 => HashAlgorithmType.CRC32,
                 3 => HashAlgorithmType.SHA256,
                 _ => HashAlgorithmType.None,
-            }),
+            },
             PostTaskAction = PostAction.SelectedIndex switch
             {
                 1 => PostTaskAction.Shutdown,
@@ -200,11 +200,11 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
         // therefore be created here on the UI thread.
         var progress = new Progress<CopyProgress>(p =>
         {
-            FilesLabel.Text = Localizer.TranslateFormat("Migration.ProgressFiles", new object[] { p.FilesDone, p.FilesTotal, p.FilesFailed });
+            FilesLabel.Text = Localizer.TranslateFormat("Migration.ProgressFiles", p.FilesDone, p.FilesTotal, p.FilesFailed);
             BytesLabel.Text = $"{HumanBytes(p.BytesDone)} / {HumanBytes(p.BytesTotal)}";
             CurrentFileLabel.Text = p.CurrentFile;
             SpeedLabel.Text = p.SpeedText;
-            EtaLabel.Text = Localizer.TranslateFormat("Migration.Eta", new object[] { p.EtaText });
+            EtaLabel.Text = Localizer.TranslateFormat("Migration.Eta", p.EtaText);
             FilesBar.Value = p.PercentFiles;
             BytesBar.Value = p.PercentBytes;
         });
@@ -230,15 +230,15 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
             // then has nothing to act on.
             _lastFailures = result.Failures;
 
-            var summary = Localizer.TranslateFormat("Migration.ResultSummary", new object[] {
+            var summary = Localizer.TranslateFormat("Migration.ResultSummary",
                 result.FilesCopied, HumanBytes(result.BytesCopied),
                 result.FilesSkipped, result.FilesFailed,
-                $"{result.Duration:hh\\:mm\\:ss}" });
+                $"{result.Duration:hh\\:mm\\:ss}");
 
             ResultLabel.Text = result.WasCancelled ? "⏸ " + Localizer.Translate("Migration.Cancelled")
                 : "✅ " + summary;
-            ResultLabel.Foreground = result.WasCancelled ? System.Windows.Media.Brushes.Orange
-                : FindResource("Success.Brush") as System.Windows.Media.Brush;
+            ResultLabel.Foreground = result.WasCancelled ? Brushes.Orange
+                : FindResource("Success.Brush") as Brush;
 
             if (result.Failures.Count > 0)
             {
@@ -307,8 +307,8 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
             // Each target is rebuilt from the paths currently in the text boxes, not the ones the
             // run used. If a path was edited or swapped after the run, a failed file that lies
             // outside src gets a relative path with ".." segments.
-            var rel = System.IO.Path.GetRelativePath(src, file);
-            var target = System.IO.Path.Combine(dst, rel);
+            var rel = Path.GetRelativePath(src, file);
+            var target = Path.Combine(dst, rel);
 
             try
             {
@@ -317,8 +317,8 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
                 // itself, which CreateDirectory accepts even when it already exists.
                 await Task.Run(() =>
                 {
-                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target)!);
-                    System.IO.File.Copy(file, target, true);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    File.Copy(file, target, true);
                 });
             }
             catch (Exception ex)
@@ -346,20 +346,20 @@ public partial class DataMigrationView : System.Windows.Controls.UserControl
             if (ShellIntegrationService.IsInstalled)
             {
                 ShellIntegrationService.Uninstall();
-                System.Windows.MessageBox.Show(Localizer.Translate("Migration.ShellUninstalled"), "OmniBackup",
-                    System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+                MessageBox.Show(Localizer.Translate("Migration.ShellUninstalled"), "OmniBackup",
+                    MessageBoxButton.OK, MessageBoxImage.Information);
             }
             else
             {
                 ShellIntegrationService.Install(exePath);
-                System.Windows.MessageBox.Show(Localizer.Translate("Migration.ShellInstalled"), "OmniBackup",
-                    System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+                MessageBox.Show(Localizer.Translate("Migration.ShellInstalled"), "OmniBackup",
+                    MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(Localizer.Translate("Migration.ShellError") + "\n" + ex.Message, "OmniBackup",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            MessageBox.Show(Localizer.Translate("Migration.ShellError") + "\n" + ex.Message, "OmniBackup",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 

@@ -115,7 +115,7 @@ public partial class ShieldView : UserControl
         var found = _recovery.ScanForEncryptedFiles(dlg.FolderName);
         ScanStatus.Text = found.Count == 0
             ? "✅ 랜섬웨어 의심 파일 없음."
-            : $"⚠ {found.Count}개 발견:\n" + string.Join("\n", found.Take(20).Select(x => x.Item1));
+            : $"⚠ {found.Count}개 발견:\n" + string.Join("\n", found.Take(20).Select(x => x.FilePath));
     }
 
     // --- VSS 섀도 카피 복원 ---

@@ -14,7 +14,7 @@ public sealed class BackupJob
     /// <summary>
     /// This enum is separate from Compression; both are kept on the job.
     /// </summary>
-    public OmniBackup.Core.Compression.CompressionAlgorithm CompressionAlgorithm { get; set; }
+    public CompressionAlgorithm CompressionAlgorithm { get; set; }
     public BackupCompression Compression { get; set; } = BackupCompression.Optimal;
     public List<string> Sources { get; set; } = new();
     public List<string> ExcludePatterns { get; set; } = new();

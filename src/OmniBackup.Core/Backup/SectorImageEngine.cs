@@ -207,7 +207,7 @@ public sealed partial class SectorImageEngine : IBackupEngine
             Span<byte> buf = stackalloc byte[4];
             if (fs.Read(buf) != 4) return false;
             // The encrypted form is recognised by the magic "OBKE" rather than the plain "OBKI".
-            return buf[0] == (byte)'O' && buf[1] == (byte)'B' && buf[2] == (byte)'K' && buf[3] == (byte)'E';
+            return buf[0] == 'O' && buf[1] == 'B' && buf[2] == 'K' && buf[3] == 'E';
         }
         catch { return false; }
     }

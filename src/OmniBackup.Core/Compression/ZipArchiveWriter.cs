@@ -16,7 +16,7 @@ public sealed class ZipArchiveWriter : IDisposable
     /// </summary>
     public ZipArchiveWriter(string archivePath, CompressionLevel level)
     {
-        string? directory = System.IO.Path.GetDirectoryName(archivePath);
+        string? directory = Path.GetDirectoryName(archivePath);
         if (!string.IsNullOrEmpty(directory))
         {
             Directory.CreateDirectory(directory);

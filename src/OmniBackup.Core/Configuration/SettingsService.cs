@@ -28,8 +28,8 @@ public sealed class SettingsService
         {
             var defaults = new AppSettings
             {
-                LogDirectory = System.IO.Path.Combine(Root, "logs"),
-                DataDirectory = System.IO.Path.Combine(Root, "data")
+                LogDirectory = Path.Combine(Root, "logs"),
+                DataDirectory = Path.Combine(Root, "data")
             };
             // Written on first run so the file exists with the default directories filled in.
             Save(defaults);

@@ -29,7 +29,7 @@ public sealed class CrashReporter
                 Report("AppDomain", ex);
         };
 
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, e) =>
+        TaskScheduler.UnobservedTaskException += (_, e) =>
         {
             Report("TaskScheduler", e.Exception);
             // Observe so hosted routine doesn't double-fault
@@ -58,7 +58,7 @@ public sealed class CrashReporter
         }
         catch (Exception inner)
         {
-            _logger?.Error($"Failed to write crash dump.", inner);
+            _logger?.Error("Failed to write crash dump.", inner);
             return null;
         }
     }

@@ -318,7 +318,7 @@ public sealed class DataMigrationEngine
                 var srcHash = ComputeHash(src, job.VerifyHash);
                 var dstHash = ComputeHash(dst, job.VerifyHash);
                 if (srcHash != dstHash)
-                    return (false, $"해시 불일치 — 파일 손상 가능");
+                    return (false, "해시 불일치 — 파일 손상 가능");
             }
 
             // ---- 속성 시점 복원 ----
@@ -350,10 +350,9 @@ public sealed class DataMigrationEngine
 
     private static async Task CopyOptimizedAsync(string src, string dst, int bufSize, long fileLen, CancellationToken ct)
     {
-        const FileOptions options = FileOptions.WriteThrough;
         // FileShare.ReadWrite lets files that other processes hold open for writing still be read.
         using var srcFs = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, bufSize, FileOptions.SequentialScan);
-        using var dstFs = new FileStream(dst, FileMode.Create, FileAccess.Write, FileShare.None, bufSize, options);
+        using var dstFs = new FileStream(dst, FileMode.Create, FileAccess.Write, FileShare.None, bufSize, FileOptions.WriteThrough);
 
         // 미리 파일 크기 예약 (NTFS/ReFS 프래그멘테이션 방지)
         if (fileLen > 0)
